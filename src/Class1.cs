@@ -192,10 +192,12 @@ namespace RemotableObjects
                     Directory.CreateDirectory(path);
                     Console.WriteLine("创建目录" + path + "!");
                 }
-                FileStream file = new FileStream(path + filename, FileMode.Append, FileAccess.Write);
-                file.Write(byt, 0, byt.Length);
-                file.Close();
-                file.Dispose();
+                if (!Path.GetFullPath(path + filename).StartsWith(Path.GetFullPath(path), StringComparison.Ordinal))
+                    return false;//文件名不能指向上传文件夹以外
+                using (FileStream file = new FileStream(path + filename, FileMode.Append, FileAccess.Write))
+                {
+                    file.Write(byt, 0, byt.Length);
+                }
                 return true;//返回成功状态
             }
             catch (Exception exp)
@@ -231,6 +233,8 @@ namespace RemotableObjects
            {
                 string path = System.Windows.Forms.Application.StartupPath + "\\Upload\\";//上传文件存放地址
                 string filepath = path + FileName;
+                if (!Path.GetFullPath(filepath).StartsWith(Path.GetFullPath(path), StringComparison.Ordinal))
+                    return false;//文件名不能指向上传文件夹以外
                 if (File.Exists(filepath))
                 {
                     File.Delete(filepath);
@@ -259,7 +263,7 @@ namespace RemotableObjects
             {
                 string path = System.Windows.Forms.Application.StartupPath + "\\Upload\\";//上传文件存放地址
                 string filepath = path + FileName;
-                if (File.Exists(filepath))
+                if (File.Exists(filepath) && Path.GetFullPath(filepath).StartsWith(Path.GetFullPath(path), StringComparison.Ordinal))
                 {
                   
                     FileInfo finfo = new FileInfo(filepath);
@@ -298,6 +302,8 @@ namespace RemotableObjects
 
                 return null;
             }
+            if (!Path.GetFullPath(fileName).StartsWith(Path.GetFullPath(System.Windows.Forms.Application.StartupPath + "\\Upload\\"), StringComparison.Ordinal))
+                return null;//文件名不能指向上传文件夹以外
 
             byte[] bt = new byte[fileName.Length * 2];
             FileStream file = null;

@@ -86,6 +86,10 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.True(remote.Save("size.bin", new byte[] { 4, 5 }));
         Assert.Equal(5, remote.GetFileLenth("size.bin"));
         Assert.Equal(0, remote.GetFileLenth("missing.bin"));
+        // names that lead out of Upload are refused
+        Assert.False(remote.Save("..\\size.bin", new byte[] { 1 }));
+        Assert.False(File.Exists(Path.Combine(fixture.Dir, "size.bin")));
+        Assert.Equal(0, remote.GetFileLenth("..\\Sys.XML"));
     }
 
     [Fact]
@@ -100,6 +104,7 @@ public class ServerTests : IClassFixture<ServerFixture>
             read.AddRange(piece.Take(length));
         Assert.Equal(data, read.ToArray());
         Assert.Null(remote.ReadFileBtyes("missing.bin", 0, out length));
+        Assert.Null(remote.ReadFileBtyes("..\\Sys.XML", 0, out length));
     }
 
     [Fact]
@@ -108,6 +113,9 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.True(remote.Save("delete.bin", new byte[] { 1 }));
         Assert.True(remote.DeleteFile("delete.bin"));
         Assert.Equal(0, remote.GetFileLenth("delete.bin"));
+        File.WriteAllText(Path.Combine(fixture.Dir, "keep.txt"), "kept");
+        Assert.False(remote.DeleteFile("..\\keep.txt"));
+        Assert.True(File.Exists(Path.Combine(fixture.Dir, "keep.txt")));
     }
 
     [Fact]
