@@ -192,7 +192,7 @@ namespace RemotableObjects
                     Directory.CreateDirectory(path);
                     Console.WriteLine("创建目录" + path + "!");
                 }
-                if (!Path.GetFullPath(path + filename).StartsWith(Path.GetFullPath(path), StringComparison.Ordinal))
+                if (!InFolder(path, path + filename))
                     return false;//文件名不能指向上传文件夹以外
                 using (FileStream file = new FileStream(path + filename, FileMode.Append, FileAccess.Write))
                 {
@@ -233,7 +233,7 @@ namespace RemotableObjects
            {
                 string path = System.Windows.Forms.Application.StartupPath + "\\Upload\\";//上传文件存放地址
                 string filepath = path + FileName;
-                if (!Path.GetFullPath(filepath).StartsWith(Path.GetFullPath(path), StringComparison.Ordinal))
+                if (!InFolder(path, filepath))
                     return false;//文件名不能指向上传文件夹以外
                 if (File.Exists(filepath))
                 {
@@ -263,7 +263,7 @@ namespace RemotableObjects
             {
                 string path = System.Windows.Forms.Application.StartupPath + "\\Upload\\";//上传文件存放地址
                 string filepath = path + FileName;
-                if (File.Exists(filepath) && Path.GetFullPath(filepath).StartsWith(Path.GetFullPath(path), StringComparison.Ordinal))
+                if (File.Exists(filepath) && InFolder(path, filepath))
                 {
                   
                     FileInfo finfo = new FileInfo(filepath);
@@ -302,7 +302,7 @@ namespace RemotableObjects
 
                 return null;
             }
-            if (!Path.GetFullPath(fileName).StartsWith(Path.GetFullPath(System.Windows.Forms.Application.StartupPath + "\\Upload\\"), StringComparison.Ordinal))
+            if (!InFolder(System.Windows.Forms.Application.StartupPath + "\\Upload\\", fileName))
                 return null;//文件名不能指向上传文件夹以外
 
             byte[] bt = new byte[fileName.Length * 2];
@@ -355,6 +355,14 @@ namespace RemotableObjects
         }
      
     #endregion
+
+        /// <summary>
+        /// 文件路径是否在指定文件夹内
+        /// </summary>
+        private static bool InFolder(string folder, string filepath)
+        {
+            return Path.GetFullPath(filepath).StartsWith(Path.GetFullPath(folder), StringComparison.Ordinal);
+        }
 
 
 
