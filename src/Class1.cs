@@ -120,8 +120,7 @@ namespace RemotableObjects
             string startPath = System.Windows.Forms.Application.StartupPath;
             objXmlDoc.Load(startPath + "\\Sys.XML");
             XmlNodeList objNodelist = objXmlDoc.SelectSingleNode("//licenseInfo/main").ChildNodes;
-            XmlNode objNode = null;
-            objNode = objNodelist.Item(3);
+            XmlNode objNode = objNodelist.Item(3);
             connString = connString + "Password=" + objNode.InnerText.ToString() + ";Persist Security Info=True;";
             objNode = objNodelist.Item(2);
             connString = connString + "User ID=" + objNode.InnerText.ToString() + ";";
@@ -129,13 +128,11 @@ namespace RemotableObjects
             connString = connString + "Initial Catalog=" + objNode.InnerText.ToString() + ";";
             objNode = objNodelist.Item(0);
             connString = connString + "Data Source=" + objNode.InnerText.ToString();
-            string strConnString = "";
-            strConnString = connString;
-            if (strConnString == "")
+            if (connString == "")
             {
                 throw new Exception("Database connection string is not defined");
             }
-            return strConnString;
+            return connString;
         }
 
         /// <summary>
@@ -148,8 +145,7 @@ namespace RemotableObjects
             string startPath = System.Windows.Forms.Application.StartupPath;
             objXmlDoc.Load(startPath + "\\Sys.XML");
             XmlNodeList objNodelist = objXmlDoc.SelectSingleNode("//licenseInfo/main").ChildNodes;
-            XmlNode objNode = null;
-            objNode = objNodelist.Item(3);
+            XmlNode objNode = objNodelist.Item(3);
             connString = connString + "Password=" + objNode.InnerText.ToString() + ";Persist Security Info=True;";
             objNode = objNodelist.Item(2);
             connString = connString + "User ID=" + objNode.InnerText.ToString() + ";";
@@ -157,17 +153,14 @@ namespace RemotableObjects
             connString = connString + "Initial Catalog=" + objNode.InnerText.ToString() + ";";
             objNode = objNodelist.Item(0);
             connString = connString + "Data Source=" + objNode.InnerText.ToString();
-            string strConnString = "";
             try
             {
 
-                strConnString = connString;
-
-                if (strConnString == "")
+                if (connString == "")
                 {
                     throw new Exception("Database connection string is not defined");
                 }
-                return strConnString;
+                return connString;
 
             }
             catch (Exception ex)
