@@ -121,13 +121,13 @@ namespace RemotableObjects
             objXmlDoc.Load(startPath + "\\Sys.XML");
             XmlNodeList objNodelist = objXmlDoc.SelectSingleNode("//licenseInfo/main").ChildNodes;
             XmlNode objNode = objNodelist.Item(3);
-            connString = connString + "Password=" + objNode.InnerText.ToString() + ";Persist Security Info=True;";
+            connString = connString + "Password=" + objNode.InnerText + ";Persist Security Info=True;";
             objNode = objNodelist.Item(2);
-            connString = connString + "User ID=" + objNode.InnerText.ToString() + ";";
+            connString = connString + "User ID=" + objNode.InnerText + ";";
             objNode = objNodelist.Item(1);
-            connString = connString + "Initial Catalog=" + objNode.InnerText.ToString() + ";";
+            connString = connString + "Initial Catalog=" + objNode.InnerText + ";";
             objNode = objNodelist.Item(0);
-            connString = connString + "Data Source=" + objNode.InnerText.ToString();
+            connString = connString + "Data Source=" + objNode.InnerText;
             if (connString == "")
             {
                 throw new Exception("Database connection string is not defined");
@@ -146,13 +146,13 @@ namespace RemotableObjects
             objXmlDoc.Load(startPath + "\\Sys.XML");
             XmlNodeList objNodelist = objXmlDoc.SelectSingleNode("//licenseInfo/main").ChildNodes;
             XmlNode objNode = objNodelist.Item(3);
-            connString = connString + "Password=" + objNode.InnerText.ToString() + ";Persist Security Info=True;";
+            connString = connString + "Password=" + objNode.InnerText + ";Persist Security Info=True;";
             objNode = objNodelist.Item(2);
-            connString = connString + "User ID=" + objNode.InnerText.ToString() + ";";
+            connString = connString + "User ID=" + objNode.InnerText + ";";
             objNode = objNodelist.Item(1);
-            connString = connString + "Initial Catalog=" + objNode.InnerText.ToString() + ";";
+            connString = connString + "Initial Catalog=" + objNode.InnerText + ";";
             objNode = objNodelist.Item(0);
-            connString = connString + "Data Source=" + objNode.InnerText.ToString();
+            connString = connString + "Data Source=" + objNode.InnerText;
             try
             {
 
